@@ -118,7 +118,6 @@ public class RectTransform : Transform
 
 public class Behaviour : Component
 {
-    public bool enabled { get; set; } = true;
 }
 
 public class MonoBehaviour : Behaviour
