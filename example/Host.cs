@@ -81,8 +81,18 @@ public sealed class Host
         Names.playerNameText = Names.playerNameText.Append(name).ToArray();
     }
 
+    /// <summary>That actor's character starts speaking, at this loudness (0 to 1).</summary>
+    public void Talk(int actor, float loudness)
+    {
+        var mouth = Mouth(actor);
+        mouth.volume = loudness;
+        mouth.isSpeaking = true;
+    }
+
+    public void Quiet(int actor) => Mouth(actor).isSpeaking = false;
+
     /// <summary>The mouth of the character that this actor plays.</summary>
-    public AnimatedMouth Mouth(int actor) =>
+    private static AnimatedMouth Mouth(int actor) =>
         (Character.AllCharacters.FirstOrDefault(c => c.photonView.OwnerActorNr == actor)
             ?? throw new InvalidOperationException($"no player with actor {actor}")).GetComponentsInChildren<AnimatedMouth>(true)[0];
 

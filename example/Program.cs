@@ -28,12 +28,8 @@ while ((line = Console.ReadLine()) != null)
         {
             case "join": host.Join(int.Parse(word[1]), word[2], word[3], word.Length > 4 && word[4] == "master"); break;
             case "volume": AudioLevels.SetPlayerLevel(word[1], float.Parse(word[2]) / 200f); break;
-            case "talk":
-                var mouth = host.Mouth(int.Parse(word[1]));
-                mouth.volume = float.Parse(word[2]);
-                mouth.isSpeaking = true;
-                break;
-            case "quiet": host.Mouth(int.Parse(word[1])).isSpeaking = false; break;
+            case "talk": host.Talk(int.Parse(word[1]), float.Parse(word[2])); break;
+            case "quiet": host.Quiet(int.Parse(word[1])); break;
             case "wait": host.Wait(float.Parse(word[1])); break;
             case "reset": AudioLevels.ResetSliders(); break;
             case "show": Show(); break;

@@ -94,17 +94,15 @@ public class JobTests
     {
         _game.Join(20, "u20", "<color=#FFB2F2>Dee</color>", true);
         var name = _game.Menu.sliders.Last().playerName;
-        var mouth = _game.Mouth(20);
-        mouth.isSpeaking = true;
         foreach (var (loudness, color) in new[] { (0.5f, Color.green), (0.6f, Color.yellow), (0.9f, Color.red) })
         {
-            mouth.volume = loudness;
+            _game.Talk(20, loudness);
             _game.Wait(0.2f);
             Assert.Equal(color, name.color);
             Assert.Equal("Dee", name.text);
         }
 
-        mouth.isSpeaking = false;
+        _game.Quiet(20);
         _game.Wait(0.2f);
         Assert.Equal("<color=#FFB2F2>Dee</color>", name.text);
         Assert.Equal(_game.Menu.sliders.Last().playerColorGold, name.color);
@@ -115,17 +113,15 @@ public class JobTests
     {
         _game.Join(30, "u30", "Eve", false);
         var icon = _game.Names.playerNameText.Last().audioImage;
-        var mouth = _game.Mouth(30);
-        mouth.isSpeaking = true;
-        mouth.volume = 0.6f;
+        _game.Talk(30, 0.6f);
         _game.Wait(0.2f);
         Assert.Equal(Color.yellow, icon.color);
 
-        mouth.isSpeaking = false;
+        _game.Quiet(30);
         _game.Wait(0.2f);
         Assert.Equal(Color.white, icon.color);
 
-        mouth.isSpeaking = true;
+        _game.Talk(30, 0.6f);
         icon.sprite = _game.Names.mutedAudioSprite;
         _game.Wait(0.2f);
         Assert.Equal(Color.white, icon.color);
