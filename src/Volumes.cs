@@ -263,23 +263,23 @@ internal static class VolumeFile
     /// <summary>Writes the file's text: both header lines, then one line per remembered player, in a stable order (name, then id) so the same settings always give the same file. 100% entries are skipped and names re-cleaned.</summary>
     internal static string Format(Dictionary<string, VolumeEntry> entries)
     {
-        var keys = new List<KeyValuePair<string, VolumeEntry>>(entries);
+        var sorted = new List<KeyValuePair<string, VolumeEntry>>(entries);
         // Names compare case-insensitively, and equal names fall back to the id. Without that,
         // ties would follow dictionary order and the file could differ between saves.
-        keys.Sort((a, b) =>
+        sorted.Sort((a, b) =>
         {
             int byName = string.Compare(a.Value.Name ?? "", b.Value.Name ?? "", StringComparison.OrdinalIgnoreCase);
             return byName != 0 ? byName : string.CompareOrdinal(a.Key, b.Key);
         });
         var sb = new StringBuilder();
         sb.Append(HEADER1).Append("\r\n").Append(HEADER2).Append("\r\n");
-        for (int i = 0; i < keys.Count; i++)
+        for (int i = 0; i < sorted.Count; i++)
         {
-            var entry = keys[i].Value;
+            var entry = sorted[i].Value;
             if (entry == null || entry.Percent == DEFAULT_PERCENT) continue;
             // The name is cleaned again so a '|' or a line break can never split a line. Lines end
             // in CRLF, which Parse accepts.
-            sb.Append(keys[i].Key).Append('|').Append(entry.Percent.ToString(CultureInfo.InvariantCulture)).Append('|').Append(CleanName(entry.Name)).Append("\r\n");
+            sb.Append(sorted[i].Key).Append('|').Append(entry.Percent.ToString(CultureInfo.InvariantCulture)).Append('|').Append(CleanName(entry.Name)).Append("\r\n");
         }
         return sb.ToString();
     }
