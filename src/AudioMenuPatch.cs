@@ -137,14 +137,14 @@ internal static class MenuPatch
             if (s != null) { sample = s; break; }
         }
         // The first non-null row's parent is taken as the parent of all rows.
-        var rows = sample != null ? sample.transform.parent : null;
-        if (rows == null) return;
+        var rowsParent = sample != null ? sample.transform.parent : null;
+        if (rowsParent == null) return;
 
         // A different rows parent means the menu was rebuilt: start the setup over.
-        if (_rowsParent != rows)
+        if (_rowsParent != rowsParent)
         {
             if (_groupSearched) Plugin.Log.LogInfo("[QUALEREX] the audio menu was rebuilt (scene change) - looking for its layout group again");
-            _rowsParent = rows;
+            _rowsParent = rowsParent;
             _group = null;
             _groupSearched = false;
             _spacingLogged = false;
@@ -158,21 +158,21 @@ internal static class MenuPatch
             // The layout group is looked for on the rows' parent and then on its parents.
             HorizontalOrVerticalLayoutGroup? group = null;
             // The nearest group going upward wins.
-            for (var t = rows; t != null && group == null; t = t.parent)
+            for (var t = rowsParent; t != null && group == null; t = t.parent)
                 group = t.GetComponent<HorizontalOrVerticalLayoutGroup>();
             if (group != null)
             {
                 _group = group;
                 _groupSearched = true;
                 Plugin.Log.LogInfo($"[QUALEREX] layout group: {group.GetType().Name} on '{group.gameObject.name}'"
-                    + (group.transform == rows ? " (the rows' parent)" : $" ({Steps(rows, group.transform)} above the rows' parent)"));
+                    + (group.transform == rowsParent ? " (the rows' parent)" : $" ({Steps(rowsParent, group.transform)} above the rows' parent)"));
             }
             else
             {
                 // No group found - only definitive while the menu is open; then the rows are moved directly.
-                if (!rows.gameObject.activeInHierarchy) return;
+                if (!rowsParent.gameObject.activeInHierarchy) return;
                 _groupSearched = true;
-                Plugin.Log.LogInfo($"[QUALEREX] no layout group above the rows while the menu was open - moving the rows myself (old way) | {Describe(rows)} | above that {Describe(rows.parent)}");
+                Plugin.Log.LogInfo($"[QUALEREX] no layout group above the rows while the menu was open - moving the rows myself (old way) | {Describe(rowsParent)} | above that {Describe(rowsParent.parent)}");
             }
         }
 
